@@ -4,17 +4,14 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Telerik.Reporting.Services;
-using Talrenia.TelerikReporting.Services;
 using Telerik.Reporting;
 using Telerik.Reporting.XmlSerialization;
 using static System.Net.Mime.MediaTypeNames;
 using System.Net.Http.Headers;
-using Talrenia.TelerikReporting.DataSources;
 using Microsoft.AspNetCore.Http.Json;
 using Talrenia.TelerikReporting.Reports;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
-using Telerik.Reporting.Cache.File;
 using System.Xml.Serialization;
 using Telerik.Reporting.Cache.Interfaces;
 using Telerik.Reporting.Services.Engine;
@@ -48,6 +45,7 @@ namespace Talrenia.TelerikReporting
         CreateInstance,
         CreateDocument,
         GetParameters,
+        Both,
         Other
     }
 

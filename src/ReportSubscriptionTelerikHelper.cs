@@ -2,7 +2,6 @@ using System;
 using System.Data.Common;
 using System.Linq.Expressions;
 using System.Text.Json;
-using Telerik.Reporting.Data;
 using Telerik.Reporting.Processing;
 using Talrenia.Common;
 using Talrenia.TelerikReporting.Data;
