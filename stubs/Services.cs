@@ -77,7 +77,7 @@ namespace Telerik.Reporting.Services
     public class ClientReportSource
     {
         public string Report { get; set; }
-        public Dictionary<string, object> ParameterValues { get; set; }
+        public Dictionary<string, object> ParameterValues { get; set; } = new Dictionary<string, object>();
     }
 }
 
@@ -215,7 +215,7 @@ namespace Telerik.Reporting.Services.AspNetCore
         private ReportSource Resolve(ClientReportSource reportSource, OperationOrigin origin)
         {
             var resolved = configuration.ReportSourceResolver.Resolve(reportSource.Report, origin, reportSource.ParameterValues);
-            foreach (var value in reportSource.ParameterValues ?? new Dictionary<string, object>())
+            foreach (var value in reportSource.ParameterValues)
                 resolved.Parameters.Add(value.Key, value.Value);
             return resolved;
         }

@@ -25,6 +25,7 @@ namespace Talrenia.TelerikReporting.Tests
             db.Products.AddRange(new Product { Name = "Hammer", CategoryId = 1 }, new Product { Name = "Rake", CategoryId = 2 },
                 new Product { Name = "Pan", CategoryId = 3 }, new Product { Name = "Saw", CategoryId = 1 });
             db.SaveChanges();
+            StoreDefinition("Slow.trdp", "<Report Name=\"Slow\"><Items><DataItem Name=\"RowTable\"><DataSource><SqlDataSource Name=\"Rows\" /></DataSource></DataItem></Items></Report>");
         }
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
