@@ -45,8 +45,8 @@ namespace Talrenia.TelerikReporting
         CreateInstance,
         CreateDocument,
         GetParameters,
-        Both,
-        Other
+        Other,
+        Both
     }
 
 
