@@ -43,8 +43,9 @@ namespace Talrenia.TelerikReporting
 
                 if (b == null)
                 {
-                    var repositoryPath = Path.Combine(reportDirectory, reportId);
-                    if (File.Exists(repositoryPath))
+                    var repositoryPath = Path.GetFullPath(Path.Combine(reportDirectory, reportId));
+                    // A report id that leads out of the report directory is not read.
+                    if (repositoryPath.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(reportDirectory)) + Path.DirectorySeparatorChar) && File.Exists(repositoryPath))
                     b = File.ReadAllBytes(repositoryPath);
                 }
 

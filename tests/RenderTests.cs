@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 using Telerik.Reporting;
 using Xunit;
 
@@ -45,6 +47,19 @@ namespace Talrenia.TelerikReporting.Tests
             var response = await example.CreateClient().GetAsync("/render/NoSuch.trdp");
 
             Assert.Equal(System.Net.HttpStatusCode.NotFound, response.StatusCode);
+        }
+
+        [Fact]
+        public async Task ReportIdLeavingTheReportDirectoryIsNotRead()
+        {
+            var outside = Path.Combine(Path.GetTempPath(), "Outside.trdp");
+            File.WriteAllText(outside, Definition("Outside"));
+            using var scope = example.Services.CreateScope();
+            var reports = Path.Combine(scope.ServiceProvider.GetRequiredService<IWebHostEnvironment>().ContentRootPath, "wwwroot", "Reports");
+
+            var bytes = await scope.ServiceProvider.GetRequiredService<ITelerikHelper>().RenderReport(Path.GetRelativePath(reports, outside), new ParameterCollection(), "TXT");
+
+            Assert.Empty(bytes);
         }
 
         [Fact]
