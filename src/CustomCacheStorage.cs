@@ -128,7 +128,7 @@ namespace Talrenia.TelerikReporting
 
             /// <summary>
             /// The distributed lock is requested only when no cached handle exists for the key, so
-            /// callers in this instance reuse one handle until its timer fires.
+            /// callers in this instance reuse one handle, one at a time, until its timer fires.
             /// </summary>
             public static IDisposable AquireLock(IDistributedLockProvider distributedLockProvider, string key)
             {
@@ -136,8 +136,9 @@ namespace Talrenia.TelerikReporting
 
                 try
                 {
-                    // Serializes lookup, creation and Reset per key within this instance, so one
-                    // key gets one DelayedDisposable and one distributed lock request.
+                    // Held until the caller's Dispose, so within this instance one caller at a
+                    // time holds the key, and one key gets one DelayedDisposable and one
+                    // distributed lock request.
                     localLock.Wait();
 
                     var delayedDisposable = DelayedDisposables.GetOrAdd(key, k => new DelayedDisposable(key, TimeSpan.FromSeconds(5), distributedLockProvider.AcquireLock(key)));
@@ -145,9 +146,10 @@ namespace Talrenia.TelerikReporting
 
                     return delayedDisposable;
                 }
-                finally
+                catch
                 {
                     localLock.Release();
+                    throw;
                 }
             }
 
@@ -155,6 +157,7 @@ namespace Talrenia.TelerikReporting
 
             // Ensure that within a single instance we do not perfom a distributed lock multpile times
             // Distributed locks can still conflict between the instances
+            // A key's semaphore is kept, so that every caller of the key waits on the same one.
             private static readonly ConcurrentDictionary<string, SemaphoreSlim> localLocks = new ConcurrentDictionary<string, SemaphoreSlim>();
 
 
@@ -192,27 +195,39 @@ namespace Talrenia.TelerikReporting
             }
 
             /// <summary>
-            /// The entries are removed before the handle is released, so later callers create a
-            /// fresh entry and acquire a new distributed lock.
+            /// Runs under the key's semaphore, so no caller holds or picks up the handle meanwhile.
+            /// The entry is removed before the handle is released, so later callers create a fresh
+            /// entry and acquire a new distributed lock.
             /// </summary>
             private void TimerCallback(object state)
             {
-                DelayedDisposables.TryRemove(Key, out var _);
-                localLocks.TryRemove(Key, out var _);
+                var localLock = localLocks[Key];
+                localLock.Wait();
+                try
+                {
+                    if (disposedValue) return;
+                    DelayedDisposables.TryRemove(Key, out var _);
 
-                disposedValue = true;
-                Timer.Dispose();
-                Lock.Dispose();
+                    disposedValue = true;
+                    Timer.Dispose();
+                    Lock.Dispose();
+                }
+                finally
+                {
+                    localLock.Release();
+                }
             }
 
             /// <summary>
             /// Release is deferred: each Dispose restarts a one-shot timer, and only when it fires
             /// is the distributed lock freed. If the key is locked again at t=3 s, Reset stops the
-            /// timer; disposing again at t=4 s moves the release to t=9 s.
+            /// timer; disposing again at t=4 s moves the release to t=9 s. The key's semaphore is
+            /// released at once, for the next caller.
             /// </summary>
             public void Dispose()
             {
                 Timer.Change(Delay, Timeout.InfiniteTimeSpan);
+                localLocks[Key].Release();
             }
         }
     }

@@ -60,7 +60,11 @@ namespace Talrenia.TelerikReporting.Tests
             var second = storage.AcquireLock("lock");
             Assert.Same(first, second);
             Assert.Null(new PostgresDistributedSynchronizationProvider(ExampleFixture.ConnectionString).TryAcquireLock("lock"));
+            var adding = Task.Run(() => storage.AddInSet("lock", "a"));
+            await Task.Delay(300);
+            Assert.False(adding.IsCompleted);
             second.Dispose();
+            await adding;
 
             await Task.Delay(TimeSpan.FromSeconds(6));
 
