@@ -1,5 +1,6 @@
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
+using Talrenia.TelerikReporting.DependencyInjection;
 using Telerik.WebReportDesigner.Services;
 using Telerik.WebReportDesigner.Services.Models;
 using Xunit;
@@ -21,6 +22,16 @@ namespace Talrenia.TelerikReporting.Tests
         /// </summary>
         private IDefinitionStorage Storage() =>
             example.Services.CreateScope().ServiceProvider.GetRequiredService<IReportDesignerServiceConfiguration>().DefinitionStorage;
+
+        [Fact]
+        public void StorageIsRegisteredForTheApplicationsKeyType()
+        {
+            var services = new ServiceCollection();
+
+            services.AddTelerikReporting<long>();
+
+            Assert.Equal(typeof(DbDefinitionStorage<long>), services.Single(s => s.ServiceType == typeof(IDefinitionStorage)).ImplementationType);
+        }
 
         [Fact]
         public async Task FoldersAndDefinitionsAreStored()

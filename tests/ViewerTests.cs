@@ -117,6 +117,16 @@ namespace Talrenia.TelerikReporting.Tests
         }
 
         [Fact]
+        public void HostAppIdNamesTheApplicationAndEnvironment()
+        {
+            using var scope = example.Services.CreateScope();
+
+            var hostAppId = scope.ServiceProvider.GetRequiredService<ReportServiceConfiguration>().HostAppId;
+
+            Assert.Equal(System.Reflection.Assembly.GetEntryAssembly().GetName().Name + ".Development", hostAppId);
+        }
+
+        [Fact]
         public async Task UnfinishedDocumentIsDeletedWhenPollsStop()
         {
             var instanceId = await CreateInstance("Slow.trdp", new { });

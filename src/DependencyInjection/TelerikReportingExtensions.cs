@@ -26,7 +26,7 @@ namespace Talrenia.TelerikReporting.DependencyInjection
         {
 
             // Storage services for definitions, resources, and settings
-            services.AddScoped<IDefinitionStorage, DbDefinitionStorage<int>>();
+            services.AddScoped<IDefinitionStorage, DbDefinitionStorage<TKey>>();
 
 
             // store in application data
@@ -54,7 +54,7 @@ namespace Talrenia.TelerikReporting.DependencyInjection
 
             // Report files are looked up under ContentRootPath/wwwroot/Reports. This needs
             // IWebHostEnvironment to be registered, or resolving it throws.
-            services.AddScoped<ICustomResolver>(sp => new CustomResolver<int>(
+            services.AddScoped<ICustomResolver>(sp => new CustomResolver<TKey>(
                         System.IO.Path.Combine(sp.GetService<Microsoft.AspNetCore.Hosting.IWebHostEnvironment>().ContentRootPath, "wwwroot", "Reports"),
                         sp,
                         sp.GetRequiredService<ICustomResolverController>(),
@@ -81,12 +81,10 @@ namespace Talrenia.TelerikReporting.DependencyInjection
                 var configuration = sp.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>();
                 var env = sp.GetRequiredService<Microsoft.AspNetCore.Hosting.IWebHostEnvironment>();
                 var reportConfigOption = sp.GetService<Microsoft.Extensions.Options.IOptions<Telerik.Reporting.Services.ReportServiceConfiguration>>();
-                // With no configured options, the id is entry assembly name plus environment. For
-                // example, "Shop.Web" in Development gives "Shop.Web.Development". Configured
-                // options with a null HostAppId give "".
-                var appId = reportConfigOption?.Value == null
-                    ? System.Reflection.Assembly.GetEntryAssembly().GetName().Name + "." + env.EnvironmentName
-                    : reportConfigOption.Value.HostAppId ?? "";
+                // With no configured HostAppId, the id is entry assembly name plus environment. For
+                // example, "Shop.Web" in Development gives "Shop.Web.Development".
+                var appId = reportConfigOption?.Value?.HostAppId
+                    ?? System.Reflection.Assembly.GetEntryAssembly().GetName().Name + "." + env.EnvironmentName;
 
 
                 // Built per scope from the scoped storage, resolver and compressor registered
