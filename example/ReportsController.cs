@@ -29,11 +29,8 @@ namespace Talrenia.Example
         public override IActionResult CreateInstance(string clientID, [FromBody] ClientReportSource reportSource) =>
             ReportControllerCommon.CreateInstance<int>(Guid.NewGuid().ToString(), clientID, reportSource, resolverController, base.CreateInstance);
 
-        public override void DeleteInstance(string clientID, string instanceID)
-        {
-            resolverController.InstanceId = instanceID;
+        public override void DeleteInstance(string clientID, string instanceID) =>
             ReportControllerCommon.DeleteInstance<int>(clientID, instanceID, resolverController, base.DeleteInstance);
-        }
 
         public override IActionResult CreateDocument(string clientID, string instanceID, [FromBody] CreateDocumentArgs args) =>
             ReportControllerCommon.CreateDocument(clientID, instanceID, args, resolverController, base.CreateDocument);

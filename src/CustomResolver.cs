@@ -12,6 +12,7 @@ using Talrenia.TelerikReporting.Models;
 using Talrenia.TelerikReporting.Reports;
 using Microsoft.Extensions.DependencyInjection;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 
 namespace Talrenia.TelerikReporting
 {
@@ -25,7 +26,7 @@ namespace Talrenia.TelerikReporting
         private string dir;
         private IReportingDbContext<TKey> db;
         public ICustomResolverController controller { get; private set; }
-        internal static Dictionary<string, ClientReportSource> ReportSources = new Dictionary<string, ClientReportSource>();
+        internal static ConcurrentDictionary<string, ClientReportSource> ReportSources = new ConcurrentDictionary<string, ClientReportSource>();
         public ReportBase reportInstance { get; set; } = null;
 
         private readonly ILogger Logger;
@@ -97,12 +98,13 @@ namespace Talrenia.TelerikReporting
                             reportsource.ParameterValues = new Dictionary<string, object>();
                         reportsource = new ClientReportSource()
                         {
-                            ParameterValues = new Dictionary<string, object>() { }
+                            Report = reportsource.Report,
+                            ParameterValues = new Dictionary<string, object>(reportsource.ParameterValues)
                         };
 
                         foreach (var p in parameters)
                         {
-                            reportsource.ParameterValues.Add(p.Name, p.Value);
+                            reportsource.ParameterValues[p.Name] = p.Value;
                         }
                         s.Parameters.AddRange(parameters);
                     }

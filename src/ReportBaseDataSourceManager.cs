@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -119,18 +120,17 @@ namespace Talrenia.TelerikReporting
         /// CreateDocument pass for the same ClientReportSource takes it out, so that data is
         /// collected only once.
         /// </summary>
-        static Dictionary<ClientReportSource, Dictionary<string, object>> cache = new Dictionary<ClientReportSource, Dictionary<string, object>>();
+        static ConcurrentDictionary<ClientReportSource, Dictionary<string, object>> cache = new ConcurrentDictionary<ClientReportSource, Dictionary<string, object>>();
 
         protected virtual async Task<Dictionary<string, object>> GetDataSources(CancellationToken cancellationToken)
         {
             // Both reads the entry and keeps it, while CreateDocument reads it and removes it. Any
             // other Source value always collects fresh data.
-            if ((source == Source.CreateDocument || source == Source.Both) && reportSource != null && cache.ContainsKey(reportSource))
+            if ((source == Source.CreateDocument || source == Source.Both) && reportSource != null && cache.TryGetValue(reportSource, out var ret))
             {
-                var ret = cache[reportSource];
                 if (source == Source.CreateDocument)
                 {
-                    cache.Remove(reportSource);
+                    cache.TryRemove(reportSource, out _);
                 }
                 return ret;
             }
@@ -197,8 +197,8 @@ namespace Talrenia.TelerikReporting
 
                 // A packaged file becomes a new report instance, and the caller receives a new
                 // InstanceReportSource wrapping it.
-                Telerik.Reporting.Report reportInstance = UnpackageReport(uriReportSource);
                 ValidateReportSource(uriReportSource.Uri);
+                Telerik.Reporting.Report reportInstance = UnpackageReport(uriReportSource);
 
                 var dataSource = await GetDataSources(cancellationToken);
                 SetObjectDataSource(reportInstance, dataSource);

@@ -28,24 +28,22 @@ namespace Talrenia.TelerikReporting {
                 if (CustomResolver<TKey>.ReportSources.ContainsKey(controller.InstanceId)) {
                     CustomResolver<TKey>.ReportSources[controller.InstanceId] = reportSource;
                 } else {
-                    CustomResolver<TKey>.ReportSources.Add(controller.InstanceId, reportSource);
+                    CustomResolver<TKey>.ReportSources.TryAdd(controller.InstanceId, reportSource);
                 }
                 return result;
             }
             finally {
                 // The temporary entries are always removed, even on failure, so only the real
                 // instance id keeps the source.
-                CustomResolver<TKey>.ReportSources.Remove(tempInstanceId);
+                CustomResolver<TKey>.ReportSources.TryRemove(tempInstanceId, out _);
                 ReportBase reportBase ;
                 ReportClasses.TryRemove(tempInstanceId, out reportBase);
             }
         }
         public static void DeleteInstance<TKey>(string clientID, string instanceID, ICustomResolverController controller, Action<string, string> BaseDeleteInstance) where TKey : struct, IEquatable<TKey> {
             BaseDeleteInstance(clientID, instanceID);
-            // This removes the entry under the controller's current InstanceId, which is not
-            // necessarily the instanceID argument.
-            if (CustomResolver<TKey>.ReportSources.ContainsKey(controller.InstanceId)) {
-                CustomResolver<TKey>.ReportSources.Remove(controller.InstanceId);
+            if (CustomResolver<TKey>.ReportSources.ContainsKey(instanceID)) {
+                CustomResolver<TKey>.ReportSources.TryRemove(instanceID, out _);
             }
         }
         public static IActionResult CreateDocument(string clientID, string instanceID, CreateDocumentArgs args, ICustomResolverController controller, Func<string, string, CreateDocumentArgs, IActionResult> BaseCreateDocument) {
@@ -76,7 +74,7 @@ namespace Talrenia.TelerikReporting {
                 return BaseGetParameters(clientID, reportSource);
             }
             finally {
-                CustomResolver<TKey>.ReportSources.Remove(InstanceId);
+                CustomResolver<TKey>.ReportSources.TryRemove(InstanceId, out _);
                 controller.ParametersOnly = false;
                 if (ReportClasses.ContainsKey(InstanceId)) {
                     ReportBase reportBase;
@@ -89,8 +87,7 @@ namespace Talrenia.TelerikReporting {
 
 
         public static ReportProgressStatus GetProgress(string instanceID) {
-            if (ReportClasses.ContainsKey(instanceID)) {
-                var reportBase = ReportClasses[instanceID];
+            if (ReportClasses.TryGetValue(instanceID, out var reportBase)) {
                 // Completed progress stays readable for one more minute so the client can see
                 // completion before the entry is removed.
                 if (reportBase.ProgressComplete) {
@@ -160,8 +157,8 @@ namespace Talrenia.TelerikReporting {
                 // before the timeouts can delete it.
                 if (documentInfo.DocumentReady) {
                     CancellationTokenSources.TryRemove(key, out cancellationTokenSource);
-                    cancellationTokenSource.Page.Dispose();
-                    cancellationTokenSource.Render.Dispose();
+                    cancellationTokenSource?.Page.Dispose();
+                    cancellationTokenSource?.Render.Dispose();
                 }
                 return result;
             }
