@@ -71,11 +71,11 @@ namespace Talrenia.TelerikReporting
                 {
                     ClientReportSource reportsource = null;
 
-                    if (controller.InstanceId != null && ReportControllerCommon.ReportClasses.ContainsKey(controller.InstanceId))
+                    if (controller.InstanceId != null && ReportControllerCommon.ReportClasses.TryGetValue(controller.InstanceId, out var instanceReport))
                     {
                         reportsource = ReportSources[controller.InstanceId];
                         reportInstance.InstanceId = controller.InstanceId;
-                        reportInstance = ReportControllerCommon.ReportClasses[controller.InstanceId];
+                        reportInstance = instanceReport;
                     }
                     else if (controller.InstanceId != null && ReportSources.ContainsKey(controller.InstanceId))
                     {
