@@ -36,14 +36,14 @@ namespace Talrenia.TelerikReporting
                 byte[] bytes = this.GetBytes(key);
                 // A missing key starts an empty set. Stored JSON "null" deserializes to null and
                 // is rejected.
-                HashSet<string> hashSet = bytes == null ? new HashSet<string>() : JsonSerializer.Deserialize<HashSet<string>>((ReadOnlySpan<byte>)bytes, (JsonSerializerOptions)null);
+                HashSet<string> hashSet = bytes == null ? new HashSet<string>() : JsonSerializer.Deserialize<HashSet<string>>(bytes);
                 if (hashSet == null)
                 {
                     Trace.WriteLine("Incorrect value (null) deserialized. Make sure you are using CacheStorage inside single-instance application deployment only.");
                     throw new ApplicationException("Incorrect value (null) deserialized. Make sure you are using CacheStorage inside single-instance application deployment only.");
                 }
                 hashSet.Add(value);
-                this.SetBytes(key, JsonSerializer.SerializeToUtf8Bytes<HashSet<string>>(hashSet, (JsonSerializerOptions)null));
+                this.SetBytes(key, JsonSerializer.SerializeToUtf8Bytes(hashSet));
             }
         }
 
@@ -66,11 +66,11 @@ namespace Talrenia.TelerikReporting
                 byte[] bytes = this.GetBytes(key);
                 if (bytes != null)
                 {
-                    HashSet<string> hashSet = JsonSerializer.Deserialize<HashSet<string>>((ReadOnlySpan<byte>)bytes, (JsonSerializerOptions)null);
+                    HashSet<string> hashSet = JsonSerializer.Deserialize<HashSet<string>>(bytes);
                     if (hashSet.Remove(value))
                     {
-                        if (hashSet.Any<string>())
-                            this.SetBytes(key, JsonSerializer.SerializeToUtf8Bytes<HashSet<string>>(hashSet, (JsonSerializerOptions)null));
+                        if (hashSet.Any())
+                            this.SetBytes(key, JsonSerializer.SerializeToUtf8Bytes(hashSet));
                         else
                             this.Delete(key);
                         return true;
@@ -101,7 +101,7 @@ namespace Talrenia.TelerikReporting
         public bool ExistsInSet(string key, string value)
         {
             byte[] bytes = this.GetBytes(key);
-            return bytes != null && JsonSerializer.Deserialize<HashSet<string>>((ReadOnlySpan<byte>)bytes, (JsonSerializerOptions)null).Contains(value);
+            return bytes != null && JsonSerializer.Deserialize<HashSet<string>>(bytes).Contains(value);
         }
 
         /// <summary>
@@ -110,12 +110,12 @@ namespace Talrenia.TelerikReporting
         public IEnumerable<string> GetAllMembersInSet(string key)
         {
             byte[] bytes = this.GetBytes(key);
-            return bytes != null ? (IEnumerable<string>)JsonSerializer.Deserialize<HashSet<string>>((ReadOnlySpan<byte>)bytes, (JsonSerializerOptions)null) : (IEnumerable<string>)new string[0];
+            return bytes != null ? JsonSerializer.Deserialize<HashSet<string>>(bytes) : new string[0];
         }
 
         public byte[] GetBytes(string key) => this.distributedCache.Get(key);
 
-        public long GetCountInSet(string key) => (long)this.GetAllMembersInSet(key).Count<string>();
+        public long GetCountInSet(string key) => this.GetAllMembersInSet(key).Count();
 
         public string GetString(string key) => this.distributedCache.GetString(key);
 
