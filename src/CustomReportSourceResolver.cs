@@ -33,13 +33,11 @@ namespace Talrenia.TelerikReporting
             string rpt = string.Empty;
 
             try { 
-                byte[] b = null;
-
-                b = (from h in db.ReportHeader
-                     join v in db.ReportVersion on h.IDReportHeader equals v.ReportHeaderID
-                     where h.FileName == reportId && h.Deleted == false
-                     orderby v.Version descending
-                     select v.BinaryData).FirstOrDefault();
+                byte[] b = (from h in db.ReportHeader
+                            join v in db.ReportVersion on h.IDReportHeader equals v.ReportHeaderID
+                            where h.FileName == reportId && h.Deleted == false
+                            orderby v.Version descending
+                            select v.BinaryData).FirstOrDefault();
 
                 if (b == null)
                 {

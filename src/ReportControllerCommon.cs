@@ -36,8 +36,7 @@ namespace Talrenia.TelerikReporting {
                 // The temporary entries are always removed, even on failure, so only the real
                 // instance id keeps the source.
                 CustomResolver<TKey>.ReportSources.TryRemove(tempInstanceId, out _);
-                ReportBase reportBase ;
-                ReportClasses.TryRemove(tempInstanceId, out reportBase);
+                ReportClasses.TryRemove(tempInstanceId, out _);
             }
         }
         public static void DeleteInstance<TKey>(string clientID, string instanceID, ICustomResolverController controller, Action<string, string> BaseDeleteInstance) where TKey : struct, IEquatable<TKey> {
@@ -57,8 +56,7 @@ namespace Talrenia.TelerikReporting {
                 // The report class is removed after rendering, whether rendering succeeded or
                 // failed.
                 if(ReportClasses.ContainsKey(instanceID)){
-                    ReportBase reportBase;
-                    ReportClasses.TryRemove(instanceID, out reportBase);
+                    ReportClasses.TryRemove(instanceID, out _);
                 }
             }          
         }
@@ -77,8 +75,7 @@ namespace Talrenia.TelerikReporting {
                 CustomResolver<TKey>.ReportSources.TryRemove(InstanceId, out _);
                 controller.ParametersOnly = false;
                 if (ReportClasses.ContainsKey(InstanceId)) {
-                    ReportBase reportBase;
-                    ReportClasses.TryRemove(InstanceId, out reportBase);
+                    ReportClasses.TryRemove(InstanceId, out _);
                 }
             }
         }
@@ -93,8 +90,7 @@ namespace Talrenia.TelerikReporting {
                 if (reportBase.ProgressComplete) {
                     _ = Task.Run(async () => {
                         await Task.Delay(TimeSpan.FromMinutes(1));
-                        ReportBase reportBase;
-                        ReportClasses.TryRemove(instanceID, out reportBase);
+                        ReportClasses.TryRemove(instanceID, out _);
                     });
                 }
                 return new ReportProgressStatus {

@@ -46,9 +46,7 @@ namespace Talrenia.TelerikReporting
                 RenderingResult result = reportProcessor.RenderReport(Format, reportSource, deviceInfo, cancellationToken);
                 CultureInfo.CurrentCulture = culture;
 
-                var bytes = result.DocumentBytes;
-                
-                return bytes;
+                return result.DocumentBytes;
             }
             catch (Exception ex)
             {
