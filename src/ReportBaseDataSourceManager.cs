@@ -304,10 +304,10 @@ namespace Talrenia.TelerikReporting
 
                         if (rp.AvailableValues != null && rp.AvailableValues.DataSource is Telerik.Reporting.SqlDataSource && ((Telerik.Reporting.SqlDataSource)rp.AvailableValues.DataSource).Name == name)
                         {
-                            Telerik.Reporting.SqlDataSource q = rp.AvailableValues.DataSource as Telerik.Reporting.SqlDataSource;
+                            Telerik.Reporting.SqlDataSource sqlDataSource = rp.AvailableValues.DataSource as Telerik.Reporting.SqlDataSource;
                             var newDataSource = new Telerik.Reporting.ObjectDataSource();
                             newDataSource.DataSource = dataSources[name];
-                            foreach (Telerik.Reporting.SqlDataSourceParameter param in q.Parameters)
+                            foreach (Telerik.Reporting.SqlDataSourceParameter param in sqlDataSource.Parameters)
                             {
                                 // SQL parameters carry an "@" prefix that report parameter names
                                 // do not. Every "@" is removed before matching.
