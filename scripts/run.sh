@@ -8,8 +8,12 @@ cd "$(dirname "$0")/.."
 if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
     apt-get update && apt-get install -y postgresql
 fi
-read -r pg_version pg_cluster _ < <(pg_lsclusters -h | head -n 1)
-pg_ctlcluster "$pg_version" "$pg_cluster" start 2>/dev/null || true
+read -r pg_version pg_cluster pg_port pg_status _ < <(pg_lsclusters -h | head -n 1)
+if [ "$pg_status" != online ]; then
+    # A copied machine may hold the lock file of a server that is gone; its pid may now be another process's.
+    rm -f /var/run/postgresql/.s.PGSQL."$pg_port".lock
+    pg_ctlcluster "$pg_version" "$pg_cluster" start
+fi
 for _ in $(seq 30); do pg_isready -q -h localhost && break; sleep 1; done
 su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD 'postgres'\""
 
